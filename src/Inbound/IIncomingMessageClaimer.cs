@@ -1,0 +1,6 @@
+namespace Melteria.Integration.Inbound;
+
+public interface IIncomingMessageClaimer
+{
+    Task<List<IncomingMessageEntity>> ClaimAsync(DateTime now, string lockedBy);
+}

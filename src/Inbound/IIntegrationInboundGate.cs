@@ -1,0 +1,6 @@
+namespace Melteria.Integration.Inbound;
+
+public interface IIntegrationInboundGate
+{
+    Task<bool> IsEnabledAsync(Guid? tenantId);
+}

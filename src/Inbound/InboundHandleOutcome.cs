@@ -1,0 +1,8 @@
+namespace Melteria.Integration.Inbound;
+
+public enum InboundHandleOutcome
+{
+    Processed,
+    Failed,
+    Pending
+}

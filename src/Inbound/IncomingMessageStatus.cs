@@ -1,0 +1,11 @@
+namespace Melteria.Integration.Inbound;
+
+public enum IncomingMessageStatus
+{
+    Pending,
+    Processing,
+    Processed,
+    AwaitingRemote,
+    Failed,
+    Ignored
+}

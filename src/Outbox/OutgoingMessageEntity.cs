@@ -1,0 +1,25 @@
+using Volo.Abp.Auditing;
+using Volo.Abp.Domain.Entities;
+using Volo.Abp.MultiTenancy;
+
+namespace Melteria.Integration.Outbox;
+
+/// <summary>
+/// A message to send to a partner. CreationTime is set when it is inserted.
+/// </summary>
+public class OutgoingMessageEntity : BasicAggregateRoot<Guid>, IMultiTenant, IHasCreationTime
+{
+    public Guid? TenantId { get; private set; }
+    public OutgoingMessageStatus Status { get; set; }
+    public DateTime CreationTime { get; set; }
+
+    protected OutgoingMessageEntity()
+    {
+    }
+
+    public OutgoingMessageEntity(Guid id, Guid? tenantId)
+        : base(id)
+    {
+        TenantId = tenantId;
+    }
+}

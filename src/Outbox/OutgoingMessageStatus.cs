@@ -1,0 +1,10 @@
+namespace Melteria.Integration.Outbox;
+
+public enum OutgoingMessageStatus
+{
+    Pending,
+    Processed,
+    Failed,
+    Ignored,
+    Aborted
+}
