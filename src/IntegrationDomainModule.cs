@@ -3,9 +3,6 @@ using Volo.Abp.Modularity;
 
 namespace Melteria.Integration;
 
-/// <summary>
-/// This module's domain layer: the incoming and outgoing message entities.
-/// </summary>
 [DependsOn(typeof(AbpDddDomainModule))]
 public class IntegrationDomainModule : AbpModule
 {

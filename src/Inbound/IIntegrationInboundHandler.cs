@@ -1,9 +1,6 @@
 namespace Melteria.Integration.Inbound;
 
-/// <summary>
-/// Handles incoming messages of the partners and event types it accepts. Implementations come
-/// from the modules that load this one.
-/// </summary>
+// Implemented by the modules that load this one.
 public interface IIntegrationInboundHandler
 {
     bool CanHandle(string partner, string eventType);

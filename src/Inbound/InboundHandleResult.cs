@@ -1,9 +1,5 @@
 namespace Melteria.Integration.Inbound;
 
-/// <summary>
-/// What a handler returns: processed, pending (awaiting the remote side), or failed, with or
-/// without a retry.
-/// </summary>
 public class InboundHandleResult
 {
     public InboundHandleOutcome Outcome { get; private init; }

@@ -4,9 +4,6 @@ using Volo.Abp.MultiTenancy;
 
 namespace Melteria.Integration.Outbox;
 
-/// <summary>
-/// A message to send to a partner. CreationTime is set when it is inserted.
-/// </summary>
 public class OutgoingMessageEntity : BasicAggregateRoot<Guid>, IMultiTenant, IHasCreationTime
 {
     public Guid? TenantId { get; private set; }

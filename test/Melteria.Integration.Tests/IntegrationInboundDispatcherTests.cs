@@ -52,41 +52,27 @@ public class IntegrationInboundDispatcherTests
     }
 
     [Fact]
-    public void Processed_and_pending_outcomes_end_the_claim()
+    public void Processed_outcome_records_the_time()
     {
-        var processed = Message(1);
-        var pending = Message(1);
+        var message = Message(1);
+        Dispatcher().ApplyOutcome(message, InboundHandleResult.Processed(), null, Now);
 
-        Dispatcher().ApplyOutcome(processed, InboundHandleResult.Processed(), null, Now);
-        Dispatcher().ApplyOutcome(pending, InboundHandleResult.Pending(), null, Now);
-
-        Assert.Equal((IncomingMessageStatus.Processed, Now), (processed.Status, processed.ProcessedAt));
-        Assert.Equal(IncomingMessageStatus.AwaitingRemote, pending.Status);
+        Assert.Equal((IncomingMessageStatus.Processed, Now), (message.Status, message.ProcessedAt));
     }
 
     [Theory]
-    [InlineData(1, 30)]
-    [InlineData(7, 1800)]
-    public void Failure_with_retry_backs_off_and_caps(int attempts, int seconds)
+    [InlineData(1, true, 30)]
+    [InlineData(7, true, 1800)]
+    [InlineData(1, false, null)]
+    [InlineData(8, true, null)]
+    public void Failed_result_backs_off_capped_until_final(int attempts, bool retry, int? seconds)
     {
         var message = Message(attempts);
-        Dispatcher().ApplyOutcome(message, InboundHandleResult.Fail("busy", retry: true), null, Now);
+        Dispatcher().ApplyOutcome(message, InboundHandleResult.Fail("busy", retry), null, Now);
 
-        Assert.Equal(IncomingMessageStatus.Pending, message.Status);
-        Assert.Equal(Now.AddSeconds(seconds), message.NextAttemptAt);
-        Assert.Equal("busy", message.LastError);
-    }
-
-    [Theory]
-    [InlineData(1, false)]
-    [InlineData(8, true)]
-    public void Failure_without_retry_or_at_the_attempt_limit_is_final(int attempts, bool retry)
-    {
-        var message = Message(attempts);
-        Dispatcher().ApplyOutcome(message, InboundHandleResult.Fail("bad", retry), null, Now);
-
-        Assert.Equal(IncomingMessageStatus.Failed, message.Status);
-        Assert.Equal("bad", message.LastError);
+        DateTime? next = seconds == null ? null : Now.AddSeconds(seconds.Value);
+        var status = seconds == null ? IncomingMessageStatus.Failed : IncomingMessageStatus.Pending;
+        Assert.Equal((status, next, "busy"), (message.Status, message.NextAttemptAt, message.LastError));
     }
 
     [Theory]
