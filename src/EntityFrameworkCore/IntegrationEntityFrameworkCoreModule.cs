@@ -3,18 +3,16 @@ using Volo.Abp;
 using Volo.Abp.EntityFrameworkCore;
 using Volo.Abp.EntityFrameworkCore.PostgreSql;
 using Volo.Abp.Modularity;
+using Volo.Abp.SettingManagement.EntityFrameworkCore;
 using Volo.Abp.Timing;
 using Volo.Abp.Uow;
 
 namespace Melteria.Integration.EntityFrameworkCore;
 
-/// <summary>
-/// Stores the module's messages in PostgreSQL and creates the schema at start, before the workers
-/// first run.
-/// </summary>
 [DependsOn(
     typeof(IntegrationDomainModule),
-    typeof(AbpEntityFrameworkCorePostgreSqlModule))]
+    typeof(AbpEntityFrameworkCorePostgreSqlModule),
+    typeof(AbpSettingManagementEntityFrameworkCoreModule))]
 public class IntegrationEntityFrameworkCoreModule : AbpModule
 {
     public override void ConfigureServices(ServiceConfigurationContext context)

@@ -3,10 +3,6 @@ using Volo.Abp.MultiTenancy;
 
 namespace Melteria.Integration.Inbound;
 
-/// <summary>
-/// A message received from a partner, handled by the inbound worker. Each status change ends the
-/// claim on it by clearing the lock.
-/// </summary>
 public class IncomingMessageEntity : BasicAggregateRoot<Guid>, IMultiTenant
 {
     public Guid? TenantId { get; private set; }
@@ -30,6 +26,14 @@ public class IncomingMessageEntity : BasicAggregateRoot<Guid>, IMultiTenant
         TenantId = tenantId;
         Partner = partner;
         EventType = eventType;
+    }
+
+    public void Claim(string lockedBy, DateTime now)
+    {
+        Status = IncomingMessageStatus.Processing;
+        LockedBy = lockedBy;
+        LockedAt = now;
+        Attempts++;
     }
 
     public void MarkProcessed(DateTime now)

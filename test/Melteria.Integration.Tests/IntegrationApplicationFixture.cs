@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Melteria.Integration.EntityFrameworkCore;
+using Melteria.Integration.Inbound;
 using Volo.Abp;
 using Volo.Abp.Data;
 using Volo.Abp.EntityFrameworkCore;
@@ -16,11 +17,12 @@ namespace Melteria.Integration.Tests;
 [DependsOn(typeof(IntegrationHostModule))]
 public class IntegrationTestModule : AbpModule
 {
+    public override void ConfigureServices(ServiceConfigurationContext context)
+    {
+        context.Services.AddTransient<IIntegrationInboundHandler, TestHandler>();
+    }
 }
 
-/// <summary>
-/// Starts the application as Program does, on PostgreSQL, with empty tables.
-/// </summary>
 public abstract class IntegrationApplicationTests : IAsyncLifetime
 {
     private IAbpApplicationWithInternalServiceProvider _application = null!;
@@ -29,11 +31,8 @@ public abstract class IntegrationApplicationTests : IAsyncLifetime
     {
         _application = await Program.CreateApplicationAsync<IntegrationTestModule>();
         await _application.InitializeAsync();
-        await InUnitOfWorkAsync(async sp =>
-        {
-            var dbContext = await sp.GetRequiredService<IDbContextProvider<IntegrationDbContext>>().GetDbContextAsync();
-            await dbContext.Database.ExecuteSqlRawAsync("""TRUNCATE "IncomingMessages", "OutgoingMessages" """);
-        });
+        await InUnitOfWorkAsync(async sp => await (await sp.GetRequiredService<IDbContextProvider<IntegrationDbContext>>()
+            .GetDbContextAsync()).Database.ExecuteSqlRawAsync("""TRUNCATE "IncomingMessages", "OutgoingMessages", "AbpSettings" """));
     }
 
     public async Task DisposeAsync()
@@ -42,9 +41,7 @@ public abstract class IntegrationApplicationTests : IAsyncLifetime
         _application.Dispose();
     }
 
-    /// <summary>
-    /// Runs the action in a new unit of work with the IMultiTenant filter off, as the workers do.
-    /// </summary>
+    // A new unit of work with the IMultiTenant filter off, as the workers use.
     protected async Task<T> InUnitOfWorkAsync<T>(Func<IServiceProvider, Task<T>> action)
     {
         using var scope = _application.ServiceProvider.CreateScope();
@@ -56,7 +53,4 @@ public abstract class IntegrationApplicationTests : IAsyncLifetime
             return result;
         }
     }
-
-    protected Task InUnitOfWorkAsync(Func<IServiceProvider, Task> action) =>
-        InUnitOfWorkAsync(async sp => { await action(sp); return true; });
 }

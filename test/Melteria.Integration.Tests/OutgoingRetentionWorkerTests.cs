@@ -23,8 +23,11 @@ public class OutgoingRetentionWorkerTests : IntegrationApplicationTests
                 rows.Add((Row(tenantId, status, now.AddDays(-179)), false));
             }
         }
-        await InUnitOfWorkAsync(sp => sp.GetRequiredService<IRepository<OutgoingMessageEntity, Guid>>()
-            .InsertManyAsync(rows.Select(r => r.Row)));
+        await InUnitOfWorkAsync(async sp =>
+        {
+            await sp.GetRequiredService<IRepository<OutgoingMessageEntity, Guid>>().InsertManyAsync(rows.Select(r => r.Row));
+            return rows;
+        });
 
         var kept = await InUnitOfWorkAsync(async sp =>
         {
