@@ -53,4 +53,7 @@ public abstract class IntegrationApplicationTests : IAsyncLifetime
             return result;
         }
     }
+
+    protected Task InUnitOfWorkAsync(Func<IServiceProvider, Task> action) =>
+        InUnitOfWorkAsync(async sp => { await action(sp); return true; });
 }

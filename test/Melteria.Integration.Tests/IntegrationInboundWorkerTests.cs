@@ -29,11 +29,7 @@ public class IntegrationInboundWorkerTests : IntegrationApplicationTests
     public async Task Poll_processes_due_messages_and_ignores_gated_tenants()
     {
         var gated = Guid.NewGuid();
-        await InUnitOfWorkAsync(async sp =>
-        {
-            await sp.GetRequiredService<ISettingManager>().SetForTenantAsync(gated, IntegrationInboundGate.EnabledSetting, "false");
-            return gated;
-        });
+        await InUnitOfWorkAsync(sp => sp.GetRequiredService<ISettingManager>().SetForTenantAsync(gated, IntegrationInboundGate.EnabledSetting, "false"));
         var due = await InsertAsync(Guid.NewGuid(), "done");
         var ignored = await InsertAsync(gated, "done");
         var later = await InsertAsync(null, "done", DateTime.UtcNow.AddHours(1));
@@ -41,7 +37,8 @@ public class IntegrationInboundWorkerTests : IntegrationApplicationTests
         var processed = await WaitForAsync(due, r => r.Status == IncomingMessageStatus.Processed);
         Assert.Equal((1, null), (processed.Attempts, processed.LockedBy));
         Assert.Equal("integration disabled", (await WaitForAsync(ignored, r => r.Status == IncomingMessageStatus.Ignored)).LastError);
-        Assert.Equal((IncomingMessageStatus.Pending, 0), ((await WaitForAsync(later, _ => true)).Status, later.Attempts));
+        var untouched = await WaitForAsync(later, _ => true);
+        Assert.Equal((IncomingMessageStatus.Pending, 0), (untouched.Status, untouched.Attempts));
     }
 
     [Fact]
@@ -74,7 +71,7 @@ public class IntegrationInboundWorkerTests : IntegrationApplicationTests
         return InUnitOfWorkAsync(sp => sp.GetRequiredService<IRepository<IncomingMessageEntity, Guid>>().InsertAsync(message));
     }
 
-    // The worker first polls 5 s after start; waits at most 15 s.
+    // The worker first polls 5 s after start.
     private async Task<IncomingMessageEntity> WaitForAsync(IncomingMessageEntity message, Func<IncomingMessageEntity, bool> done)
     {
         for (var i = 0; ; i++)

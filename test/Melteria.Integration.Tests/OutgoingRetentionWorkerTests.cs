@@ -23,11 +23,8 @@ public class OutgoingRetentionWorkerTests : IntegrationApplicationTests
                 rows.Add((Row(tenantId, status, now.AddDays(-179)), false));
             }
         }
-        await InUnitOfWorkAsync(async sp =>
-        {
-            await sp.GetRequiredService<IRepository<OutgoingMessageEntity, Guid>>().InsertManyAsync(rows.Select(r => r.Row));
-            return rows;
-        });
+        await InUnitOfWorkAsync(sp => sp.GetRequiredService<IRepository<OutgoingMessageEntity, Guid>>()
+            .InsertManyAsync(rows.Select(r => r.Row)));
 
         var kept = await InUnitOfWorkAsync(async sp =>
         {
