@@ -120,10 +120,10 @@ public class IntegrationInboundDispatcher : ITransientDependency
     {
         // The value is in seconds: attempts 1 gives 30, 3 gives 120, 6 gives 960, and 7 gives
         // 1920, which is capped to 1800.
-        var hours = Math.Min(
+        var seconds = Math.Min(
             BaseBackoffSeconds * Math.Pow(2, attempts - 1),
             MaxBackoffSeconds);
 
-        return now.AddSeconds(hours);
+        return now.AddSeconds(seconds);
     }
 }
