@@ -48,13 +48,13 @@ public class IntegrationInboundWorker : AsyncPeriodicBackgroundWorkerBase
             await uow.CompleteAsync();
         }
 
-        foreach (var stub in claimed)
+        foreach (var row in claimed)
         {
             // Switching tenant makes the processor's gate check and repository reads apply to the
             // row's tenant.
-            using (currentTenant.Change(stub.TenantId))
+            using (currentTenant.Change(row.TenantId))
             {
-                await processor.ProcessRowAsync(stub.Id, stub.TenantId);
+                await processor.ProcessRowAsync(row.Id, row.TenantId);
             }
         }
     }
