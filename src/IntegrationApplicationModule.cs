@@ -14,7 +14,7 @@ using Volo.Abp.Modularity;
 namespace Melteria.Integration;
 
 [DependsOn(
-    typeof(sharedApplicationModule),
+    typeof(SharedApplicationModule),
     typeof(IntegrationDomainModule),
     typeof(AbpDddApplicationModule),
     typeof(AbpEventBusRabbitMqModule),

@@ -6,6 +6,6 @@ using Volo.Abp.Modularity;
 
 namespace Melteria.Shared;
 
-public class sharedApplicationModule : AbpModule
+public class SharedApplicationModule : AbpModule
 {
 }
